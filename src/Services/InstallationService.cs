@@ -1,3 +1,4 @@
+using AppBack.Helpers;
 using AppBack.Infrastructure;
 using AppBack.Models;
 
@@ -71,7 +72,7 @@ public sealed class InstallationService(
             operation.Report(title, null, p.Message, p.Percent, icon);
         }
 
-        operation.Show("Подготовка к установке", ResolveName(app), "Проверяем аккаунт Apple ID…", downloadIcon, cancellable: true);
+        operation.Show("Подготовка к установке", ResolveName(app), "Проверяем аккаунт Apple ID…", downloadIcon);
         try
         {
         string? lastError = null;

@@ -117,3 +117,32 @@ public sealed record ConsumeResult(
 public sealed record PaymentStart(bool Success, int PaymentId, string? ConfirmationUrl, string? Error);
 
 public sealed record PaymentCheck(bool Paid, string Status, IReadOnlyList<TariffInfo> Tariffs);
+
+// SKELETON (issue 6)
+public sealed record TariffInfo(int Id, string Title, int Downloads, decimal Price);
+
+public sealed partial class LicenseService : ObservableObject
+{
+    public sealed class DeviceDto
+    {
+        public string? Udid { get; set; }
+        public string? Name { get; set; }
+        public string? Model { get; set; }
+        public string? IosVersion { get; set; }
+        public int FreeDownloadsLeft { get; set; }
+        public int PaidDownloadsLeft { get; set; }
+        public bool Unlimited { get; set; }
+        public int TotalDownloads { get; set; }
+    }
+
+    public DeviceLicense? Current => throw new NotImplementedException();
+    public string DownloadsText => throw new NotImplementedException();
+    public IReadOnlyList<TariffInfo> Tariffs => throw new NotImplementedException();
+    public Task<IReadOnlyList<TariffInfo>> LoadTariffsAsync() => throw new NotImplementedException();
+    public Task RegisterAsync(AppBack.Models.IosDevice device) => throw new NotImplementedException();
+    public Task RefreshAsync() => throw new NotImplementedException();
+    public bool CanDownloadNow() => throw new NotImplementedException();
+    public Task<ConsumeResult> ConsumeAsync(long appId, string appName) => throw new NotImplementedException();
+    public Task<PaymentStart> CreatePaymentAsync(int tariffId) => throw new NotImplementedException();
+    public Task<PaymentCheck> CheckPaymentAsync(int paymentId) => throw new NotImplementedException();
+}

@@ -96,7 +96,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             RefreshToolStatus();
             // This runs in finally, so the shared availability flag reflects the real tool state
             // even after a failed or partial download.
-            AppServices.DeviceState.ToolsAvailable = _tools.HasIpatool && _tools.HasLibimobiledevice;
+            AppServices.AppServices.DeviceState.ToolsAvailable = _tools.HasIpatool && _tools.HasLibimobiledevice;
         }
     }
 

@@ -1,0 +1,2 @@
+// SKELETON (issue 6)
+System.Console.WriteLine("skeleton");
