@@ -118,11 +118,19 @@ public sealed record PaymentStart(bool Success, int PaymentId, string? Confirmat
 
 public sealed record PaymentCheck(bool Paid, string Status, IReadOnlyList<TariffInfo> Tariffs);
 
-// SKELETON (issue 6)
-public sealed record TariffInfo(int Id, string Title, int Downloads, decimal Price);
+/// <summary>A download package as the server sells it; ToString is the line the payment list shows.</summary>
+public sealed record TariffInfo(int Id, string Title, int Downloads, decimal Price)
+{
+    public override string ToString() => $"{Title} — скачиваний: {Downloads}, {Price:0.##} ₽";
+}
 
+/// <summary>
+/// The per-phone download allowance and its payments, kept on the app's server (APPBACK_SERVER_URL,
+/// read on every call, else http://localhost:5080/).
+/// </summary>
 public sealed partial class LicenseService : ObservableObject
 {
+    /// <summary>A phone as the server sends it (camelCase JSON).</summary>
     public sealed class DeviceDto
     {
         public string? Udid { get; set; }
@@ -135,14 +143,115 @@ public sealed partial class LicenseService : ObservableObject
         public int TotalDownloads { get; set; }
     }
 
-    public DeviceLicense? Current => throw new NotImplementedException();
-    public string DownloadsText => throw new NotImplementedException();
-    public IReadOnlyList<TariffInfo> Tariffs => throw new NotImplementedException();
-    public Task<IReadOnlyList<TariffInfo>> LoadTariffsAsync() => throw new NotImplementedException();
-    public Task RegisterAsync(AppBack.Models.IosDevice device) => throw new NotImplementedException();
-    public Task RefreshAsync() => throw new NotImplementedException();
-    public bool CanDownloadNow() => throw new NotImplementedException();
-    public Task<ConsumeResult> ConsumeAsync(long appId, string appName) => throw new NotImplementedException();
-    public Task<PaymentStart> CreatePaymentAsync(int tariffId) => throw new NotImplementedException();
-    public Task<PaymentCheck> CheckPaymentAsync(int paymentId) => throw new NotImplementedException();
+    private sealed record DownloadReply(bool Allowed, bool PaymentRequired, string? Message, List<TariffInfo>? Tariffs, DeviceDto? Device);
+
+    private sealed record PaymentReply(int PaymentId, string? ConfirmationUrl, string? Error);
+
+    private sealed record PaymentStatusReply(bool Paid, string? Status, List<TariffInfo>? Tariffs);
+
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+    [ObservableProperty]
+    private DeviceLicense? current;
+
+    [ObservableProperty]
+    private IReadOnlyList<TariffInfo> tariffs = Array.Empty<TariffInfo>();
+
+    public string DownloadsText => Current?.DownloadsText ?? "Подключите iPhone, чтобы увидеть остаток скачиваний";
+
+    /// <summary>The server base address; tests point it at their stand-in through the environment.</summary>
+    public static Uri ServerUri(string path) =>
+        new(new Uri(Environment.GetEnvironmentVariable("APPBACK_SERVER_URL") is { Length: > 0 } url ? url : "http://localhost:5080/"), path);
+
+    public async Task<IReadOnlyList<TariffInfo>> LoadTariffsAsync()
+    {
+        Tariffs = await Http.GetFromJsonAsync<List<TariffInfo>>(ServerUri("api/tariffs")) ?? [];
+        return Tariffs;
+    }
+
+    /// <summary>Registers the phone (the server keeps its counters) and makes it Current.</summary>
+    public async Task RegisterAsync(AppBack.Models.IosDevice device)
+    {
+        var response = await Http.PostAsJsonAsync(ServerUri("api/devices/register"),
+            new { device.Udid, device.Name, device.Model, device.IosVersion });
+        response.EnsureSuccessStatusCode();
+        SetCurrent(await response.Content.ReadFromJsonAsync<DeviceDto>());
+    }
+
+    /// <summary>
+    /// Re-reads Current from the server. Callers fire and forget, so a failure keeps the last known
+    /// values.
+    /// </summary>
+    public async Task RefreshAsync()
+    {
+        if (Current is not { } license) return;
+        try
+        {
+            SetCurrent(await Http.GetFromJsonAsync<DeviceDto>(ServerUri("api/devices/" + Uri.EscapeDataString(license.Udid))));
+        }
+        catch (Exception)
+        {
+        }
+    }
+
+    public bool CanDownloadNow() => Current?.HasDownloads == true;
+
+    /// <summary>Takes one download off the phone's allowance; a refusal carries the tariffs to buy.</summary>
+    public async Task<ConsumeResult> ConsumeAsync(long appId, string appName)
+    {
+        var response = await Http.PostAsJsonAsync(ServerUri("api/downloads"), new { udid = Current?.Udid, appId, appName });
+        var reply = await response.Content.ReadFromJsonAsync<DownloadReply>();
+        if (reply!.Device != null) SetCurrent(reply.Device);
+        return new ConsumeResult(reply.Allowed, reply.PaymentRequired, reply.Message, reply.Tariffs ?? []);
+    }
+
+    /// <summary>Starts a payment for Current; failures come back as a value, never thrown.</summary>
+    public async Task<PaymentStart> CreatePaymentAsync(int tariffId)
+    {
+        if (Current is not { } license)
+            return new PaymentStart(false, 0, null, "Подключите iPhone: оплата привязана к устройству.");
+        try
+        {
+            var response = await Http.PostAsJsonAsync(ServerUri("api/payments"), new { license.Udid, tariffId });
+            var reply = await response.Content.ReadFromJsonAsync<PaymentReply>();
+            return reply!.Error == null && response.IsSuccessStatusCode
+                ? new PaymentStart(true, reply.PaymentId, reply.ConfirmationUrl, null)
+                : new PaymentStart(false, 0, null, reply.Error ?? "Сервер отклонил платёж.");
+        }
+        catch (Exception ex)
+        {
+            return new PaymentStart(false, 0, null, "Не удалось создать платёж: " + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Asks whether the payment went through; a paid one refreshes Current with the credited
+    /// downloads. Failures come back as unpaid, never thrown.
+    /// </summary>
+    public async Task<PaymentCheck> CheckPaymentAsync(int paymentId)
+    {
+        try
+        {
+            var reply = await Http.GetFromJsonAsync<PaymentStatusReply>(ServerUri("api/payments/" + paymentId));
+            if (reply!.Paid) await RefreshAsync();
+            return new PaymentCheck(reply.Paid, reply.Status ?? "", reply.Tariffs ?? []);
+        }
+        catch (Exception)
+        {
+            return new PaymentCheck(false, "error", []);
+        }
+    }
+
+    /// <summary>
+    /// The same phone keeps its DeviceLicense object so bound cards update in place; another phone
+    /// gets a new one.
+    /// </summary>
+    private void SetCurrent(DeviceDto? dto)
+    {
+        var license = Current != null && Current.Udid == dto!.Udid ? Current : new DeviceLicense();
+        license.Apply(dto!);
+        license.LastSeen = DateTime.Now.ToString("g");
+        Current = license;
+        OnPropertyChanged(nameof(DownloadsText));
+    }
 }
