@@ -1,0 +1,6 @@
+namespace AppBack.Views.Pages;
+
+public partial class AccountsPage : System.Windows.Controls.UserControl
+{
+    public AccountsPage() => InitializeComponent();
+}

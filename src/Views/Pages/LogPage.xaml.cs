@@ -1,0 +1,6 @@
+namespace AppBack.Views.Pages;
+
+public partial class LogPage : System.Windows.Controls.UserControl
+{
+    public LogPage() => InitializeComponent();
+}

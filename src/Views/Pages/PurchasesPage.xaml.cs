@@ -1,0 +1,6 @@
+namespace AppBack.Views.Pages;
+
+public partial class PurchasesPage : System.Windows.Controls.UserControl
+{
+    public PurchasesPage() => InitializeComponent();
+}
