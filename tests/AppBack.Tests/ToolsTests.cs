@@ -9,7 +9,8 @@ namespace AppBack.Tests;
 
 public class ToolsTests
 {
-    private static readonly string Files = Path.Combine(TestEnvironment.ServerDir, "files");
+    // The server's files/<path> serves <path> from its data folder.
+    private static readonly string Files = TestEnvironment.ServerDir;
     private static readonly string IpatoolArchive =
         Path.Combine(Files, "majd/ipatool/releases/download/v2.1.4/ipatool-2.1.4-windows-amd64.tar.gz");
     private static readonly string LibimobiledeviceArchive = Path.Combine(Files,
