@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Net.Http;
+using AppBack.Helpers;
 using AppBack.Infrastructure;
 using SharpCompress.Readers;
 
@@ -86,21 +87,8 @@ public sealed class ToolsService(SettingsService settings)
         using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         if (!response.IsSuccessStatusCode)
             throw new InvalidOperationException($"Не удалось скачать {title}: сервер ответил {(int)response.StatusCode}.");
-        var total = response.Content.Headers.ContentLength;
         var path = Path.Combine(AppPaths.Tools, title + ".download");
-        await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
-        await using (var target = File.Create(path))
-        {
-            var buffer = new byte[81920];
-            long done = 0;
-            int read;
-            while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
-            {
-                await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
-                done += read;
-                progress?.Report(new ToolProgress($"Скачивание {title}…", total > 0 ? done * 100.0 / total : null));
-            }
-        }
+        await HttpDownload.SaveAsync(response, path, share => progress?.Report(new ToolProgress($"Скачивание {title}…", share * 100)), cancellationToken);
         return path;
     }
 

@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
+using AppBack.Helpers;
 using AppBack.Infrastructure;
 
 namespace AppBack.Services;
@@ -57,20 +58,7 @@ public sealed class UpdateService
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         using var response = await Http.GetAsync(update.Url, HttpCompletionOption.ResponseHeadersRead);
         response.EnsureSuccessStatusCode();
-        var total = response.Content.Headers.ContentLength;
-        await using (var source = await response.Content.ReadAsStreamAsync())
-        await using (var target = File.Create(path))
-        {
-            var buffer = new byte[81920];
-            long done = 0;
-            int read;
-            while ((read = await source.ReadAsync(buffer)) > 0)
-            {
-                await target.WriteAsync(buffer.AsMemory(0, read));
-                done += read;
-                if (total > 0) progress?.Report((double)done / total.Value);
-            }
-        }
+        await HttpDownload.SaveAsync(response, path, share => { if (share is { } done) progress?.Report(done); });
         progress?.Report(1);
         return path;
     }
