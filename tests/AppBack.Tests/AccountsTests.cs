@@ -11,15 +11,14 @@ namespace AppBack.Tests;
 public sealed class AccountsTests : IDisposable
 {
     private readonly AppSettings _saved = AppServices.Settings.Current;
-    private readonly (string? Ipatool, string? Active, bool FreePurchase) _before;
+    private readonly (string? Active, bool FreePurchase) _before;
+    private readonly IDisposable _tools = TestEnvironment.UseStubTools();
     private readonly List<AppleAccount> _added = [];
     private int _changes;
 
     public AccountsTests()
     {
-        _before = (_saved.IpatoolPath, _saved.ActiveAccountId, _saved.AllowFreePurchase);
-        _saved.IpatoolPath = TestEnvironment.Tool("ipatool");
-        AppServices.Settings.Save();
+        _before = (_saved.ActiveAccountId, _saved.AllowFreePurchase);
         AppServices.Accounts.Changed += OnChanged;
         File.WriteAllText(TestEnvironment.IpatoolStore, JsonSerializer.Serialize(new
         {
@@ -42,8 +41,8 @@ public sealed class AccountsTests : IDisposable
     {
         AppServices.Accounts.Changed -= OnChanged;
         foreach (var account in _added) AppServices.Accounts.Remove(account.Id);
-        (_saved.IpatoolPath, _saved.ActiveAccountId, _saved.AllowFreePurchase) = _before;
-        AppServices.Settings.Save();
+        (_saved.ActiveAccountId, _saved.AllowFreePurchase) = _before;
+        _tools.Dispose();
     }
 
     /// <summary>What LoginWindow does: sign in, then save the account with its protected password.</summary>
@@ -132,27 +131,21 @@ public sealed class AccountsTests : IDisposable
     {
         var ann = await AddAsync("ann@example.com", "secret");
         var output = Path.Combine(AppPaths.Ipa, "free.ipa");
-        var progress = new List<string>();
+        var progress = new Recorder<string>();
         var free = new StoreApp { Id = 0, BundleId = "com.example.app7" };
 
         _saved.AllowFreePurchase = false;
         Assert.Equal(DownloadStatus.LicenseRequired, (await AppServices.Ipatool.DownloadAsync(ann, free, output, null, default)).Status);
         _saved.AllowFreePurchase = true;
         Assert.Equal(DownloadStatus.LicenseRequired, (await AppServices.Ipatool.DownloadAsync(ann, new StoreApp { Id = 6 }, output, null, default)).Status);
-        var done = await AppServices.Ipatool.DownloadAsync(ann, free, output, new SyncProgress(progress), default);
+        var done = await AppServices.Ipatool.DownloadAsync(ann, free, output, progress, default);
         Assert.Equal((DownloadStatus.Success, output), (done.Status, done.FilePath));
-        Assert.NotEmpty(progress);
+        Assert.NotEmpty(progress.Values);
         using (var zip = ZipFile.OpenRead(output))
             Assert.Contains("com.example.app7", new StreamReader(zip.GetEntry("Payload/App 7.app/Info.plist")!.Open()).ReadToEnd());
         File.Delete(output);
 
         await AppServices.Ipatool.RevokeAsync(ann);
         Assert.Equal(DownloadStatus.NotAuthenticated, (await AppServices.Ipatool.DownloadAsync(ann, free, output, null, default)).Status);
-    }
-
-    /// <summary>Collects reports at once, unlike Progress, which posts them later.</summary>
-    private sealed class SyncProgress(List<string> lines) : IProgress<string>
-    {
-        public void Report(string value) { lock (lines) lines.Add(value); }
     }
 }

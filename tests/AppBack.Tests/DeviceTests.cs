@@ -11,25 +11,19 @@ public sealed class DeviceTests : IDisposable
 {
     private readonly string udid = "00008101-" + Guid.NewGuid().ToString("N")[..16].ToUpperInvariant();
     private readonly string deviceFile = Path.Combine(TestEnvironment.DeviceDir, "device.json");
-    private readonly AppSettings settings = AppServices.Settings.Current;
-    private readonly (string, string, string) savedPaths;
+    private readonly IDisposable tools = TestEnvironment.UseStubTools();
     private readonly bool savedToolsAvailable = AppServices.DeviceState.ToolsAvailable;
     private readonly IosDevice? savedCurrent = AppServices.DeviceState.Current;
 
     public DeviceTests()
     {
-        savedPaths = (settings.IdeviceIdPath, settings.IdeviceInfoPath, settings.IdeviceInstallerPath);
-        (settings.IdeviceIdPath, settings.IdeviceInfoPath, settings.IdeviceInstallerPath) =
-            (TestEnvironment.Tool("idevice_id"), TestEnvironment.Tool("ideviceinfo"), TestEnvironment.Tool("ideviceinstaller"));
-        AppServices.Settings.Save();
         AppServices.DeviceState.ToolsAvailable = true;
         AppServices.DeviceState.Current = null;
     }
 
     public void Dispose()
     {
-        (settings.IdeviceIdPath, settings.IdeviceInfoPath, settings.IdeviceInstallerPath) = savedPaths;
-        AppServices.Settings.Save();
+        tools.Dispose();
         AppServices.DeviceState.ToolsAvailable = savedToolsAvailable;
         AppServices.DeviceState.Current = savedCurrent;
         File.Delete(deviceFile);
@@ -112,7 +106,7 @@ public sealed class DeviceTests : IDisposable
     public async Task InstallReportsProgressToTheEndOrFailsWithTheToolsError()
     {
         ConnectPhone(new { bundleId = "com.example.maps", name = "Карты", version = "5.0.3" });
-        var progress = new Recorder();
+        var progress = new Recorder<int>();
 
         await AppServices.Devices.InstallAsync(udid, WriteIpa("com.example.weather", "Погода", "3.2"), progress);
 
@@ -136,12 +130,5 @@ public sealed class DeviceTests : IDisposable
         await AppServices.Devices.UninstallAsync(udid, "com.example.notes");
 
         Assert.Equal(new[] { new InstalledApp("com.example.maps", "Карты", "5.0.3") }, await AppServices.Devices.GetInstalledAppsAsync(udid));
-    }
-
-    /// <summary>Keeps each reported value at once (Progress&lt;T&gt; would post them later).</summary>
-    private sealed class Recorder : IProgress<int>
-    {
-        public List<int> Values { get; } = new();
-        public void Report(int value) { lock (Values) Values.Add(value); }
     }
 }

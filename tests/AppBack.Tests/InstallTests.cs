@@ -11,16 +11,15 @@ namespace AppBack.Tests;
 public sealed class InstallTests : IDisposable
 {
     private readonly AppSettings _settings = AppServices.Settings.Current;
-    private readonly (string?, string?, string?, string?, string?) _before;
+    private readonly string? _activeBefore;
+    private readonly IDisposable _tools = TestEnvironment.UseStubTools();
     private readonly string _deviceFile = Path.Combine(TestEnvironment.DeviceDir, "device.json");
     private readonly IosDevice _phone = new() { Udid = "00008101-INSTALLTEST0001", Name = "iPhone Анны" };
     private readonly List<AppleAccount> _added = [];
 
     public InstallTests()
     {
-        _before = (_settings.IpatoolPath, _settings.IdeviceIdPath, _settings.IdeviceInfoPath, _settings.IdeviceInstallerPath, _settings.ActiveAccountId);
-        (_settings.IpatoolPath, _settings.IdeviceIdPath, _settings.IdeviceInfoPath, _settings.IdeviceInstallerPath) =
-            (TestEnvironment.Tool("ipatool"), TestEnvironment.Tool("idevice_id"), TestEnvironment.Tool("ideviceinfo"), TestEnvironment.Tool("ideviceinstaller"));
+        _activeBefore = _settings.ActiveAccountId;
         _settings.ActiveAccountId = null;
         AppServices.Settings.Save();
         File.WriteAllText(TestEnvironment.IpatoolStore, JsonSerializer.Serialize(new
@@ -45,8 +44,8 @@ public sealed class InstallTests : IDisposable
     public void Dispose()
     {
         foreach (var account in _added) AppServices.Accounts.Remove(account.Id);
-        (_settings.IpatoolPath, _settings.IdeviceIdPath, _settings.IdeviceInfoPath, _settings.IdeviceInstallerPath, _settings.ActiveAccountId) = _before;
-        AppServices.Settings.Save();
+        _settings.ActiveAccountId = _activeBefore;
+        _tools.Dispose();
         File.Delete(_deviceFile);
     }
 

@@ -93,8 +93,9 @@ public class LicenseTests
             Assert.Equal("1.10.0", update!.Version);
             Assert.Equal(TestEnvironment.ServerUrl + "files/releases/AppBack-1.10.0.zip", update.Url);
 
-            var reported = new List<double>();
-            var zip = await updates.DownloadAsync(update, new Collect(reported));
+            var progress = new Recorder<double>();
+            var zip = await updates.DownloadAsync(update, progress);
+            var reported = progress.Values;
             Assert.Equal(bytes, File.ReadAllBytes(zip));
             Assert.All(reported, p => Assert.InRange(p, 0, 1));
             Assert.Equal(1, reported[^1]);
@@ -103,11 +104,5 @@ public class LicenseTests
         {
             Directory.Delete(releases, true);
         }
-    }
-
-    /// <summary>Records reports as they come, unlike Progress, which posts them later.</summary>
-    private sealed class Collect(List<double> reports) : IProgress<double>
-    {
-        public void Report(double value) => reports.Add(value);
     }
 }

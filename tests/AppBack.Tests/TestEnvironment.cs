@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using AppBack.Services;
 using LicenseServer;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -27,6 +28,26 @@ public static class TestEnvironment
     public static string Tool(string name) =>
         Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? name + ".exe" : name);
 
+    /// <summary>Points the four tool paths at the stand-ins until disposed, then puts the old ones back.</summary>
+    public static IDisposable UseStubTools()
+    {
+        var settings = AppServices.Settings.Current;
+        var before = (settings.IpatoolPath, settings.IdeviceIdPath, settings.IdeviceInfoPath, settings.IdeviceInstallerPath);
+        (settings.IpatoolPath, settings.IdeviceIdPath, settings.IdeviceInfoPath, settings.IdeviceInstallerPath) =
+            (Tool("ipatool"), Tool("idevice_id"), Tool("ideviceinfo"), Tool("ideviceinstaller"));
+        AppServices.Settings.Save();
+        return new Restore(() =>
+        {
+            (settings.IpatoolPath, settings.IdeviceIdPath, settings.IdeviceInfoPath, settings.IdeviceInstallerPath) = before;
+            AppServices.Settings.Save();
+        });
+    }
+
+    private sealed class Restore(Action restore) : IDisposable
+    {
+        public void Dispose() => restore();
+    }
+
     [ModuleInitializer]
     public static void Initialize()
     {
@@ -47,5 +68,16 @@ public static class TestEnvironment
         // The tool archives are served by the same stand-in from its files/ folder.
         Environment.SetEnvironmentVariable("APPBACK_TOOLS_URL", ServerUrl + "files");
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Server.Dispose();
+    }
+}
+
+/// <summary>Keeps each report at once, where Progress&lt;T&gt; would post it later.</summary>
+public sealed class Recorder<T> : IProgress<T>
+{
+    public List<T> Values { get; } = [];
+
+    public void Report(T value)
+    {
+        lock (Values) Values.Add(value);
     }
 }

@@ -21,7 +21,7 @@ public class ToolsTests
     {
         var settings = AppServices.Settings.Current;
         var tools = AppServices.Tools;
-        var before = (settings.IpatoolPath, settings.IdeviceInstallerPath, settings.IdeviceIdPath, settings.IdeviceInfoPath);
+        using var restorePaths = TestEnvironment.UseStubTools();
         var library = Path.Combine(AppPaths.Tools, "libimobiledevice");
         try
         {
@@ -41,7 +41,7 @@ public class ToolsTests
                 foreach (var name in new[] { "ideviceinstaller.exe", "idevice_id.exe", "ideviceinfo.exe", "plist.dll" })
                     using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write(name);
 
-            var progress = new Recorder();
+            var progress = new Recorder<ToolProgress>();
             await tools.EnsureAllAsync(progress);
             Assert.Equal("ipatool", File.ReadAllText(Path.Combine(AppPaths.Tools, "ipatool.exe")));
             Assert.Equal("idevice_id.exe", File.ReadAllText(Path.Combine(library, "idevice_id.exe")));
@@ -50,22 +50,20 @@ public class ToolsTests
             Assert.Equal(Path.Combine(AppPaths.Tools, "ipatool.exe"), saved.IpatoolPath);
             Assert.Equal(Path.Combine(library, "ideviceinstaller.exe"), saved.IdeviceInstallerPath);
             Assert.Equal(Path.Combine(library, "ideviceinfo.exe"), saved.IdeviceInfoPath);
-            Assert.Contains(progress.Reports, p => p.Message.Contains("ipatool") && p.Percent == 100);
-            Assert.Contains(progress.Reports, p => p.Message.Contains("libimobiledevice") && p.Percent == 100);
-            Assert.Equal(100, progress.Reports[^1].Percent);
+            Assert.Contains(progress.Values, p => p.Message.Contains("ipatool") && p.Percent == 100);
+            Assert.Contains(progress.Values, p => p.Message.Contains("libimobiledevice") && p.Percent == 100);
+            Assert.Equal(100, progress.Values[^1].Percent);
 
             // ipatool is in place, so only libimobiledevice is fetched again.
             File.Delete(IpatoolArchive);
             Directory.Delete(library, true);
-            progress.Reports.Clear();
+            progress.Values.Clear();
             await tools.EnsureAllAsync(progress);
             Assert.True(tools.HasLibimobiledevice);
-            Assert.DoesNotContain(progress.Reports, p => p.Message.Contains("ipatool"));
+            Assert.DoesNotContain(progress.Values, p => p.Message.Contains("ipatool"));
         }
         finally
         {
-            (settings.IpatoolPath, settings.IdeviceInstallerPath, settings.IdeviceIdPath, settings.IdeviceInfoPath) = before;
-            AppServices.Settings.Save();
             File.Delete(Path.Combine(AppPaths.Tools, "ipatool.exe"));
             if (Directory.Exists(library)) Directory.Delete(library, true);
             Directory.Delete(Path.Combine(Files, "majd"), true);
@@ -89,11 +87,5 @@ public class ToolsTests
         Assert.All(page.PopularApps, a => Assert.Equal("games", a.CategoryId));
         Assert.Equal(16, KnownApps.Popular.DistinctBy(a => a.Id).DistinctBy(a => a.BundleId.ToLowerInvariant()).Count());
         Assert.Equal(686449807, KnownApps.FindByBundle("PH.TELEGRA.TELEGRAPH")?.Id);
-    }
-
-    private sealed class Recorder : IProgress<ToolProgress>
-    {
-        public List<ToolProgress> Reports { get; } = [];
-        public void Report(ToolProgress value) => Reports.Add(value);
     }
 }
