@@ -76,7 +76,14 @@ public partial class App : System.Windows.Application
         }
     }
 
-    private async Task RunSelfTestAsync() => Shutdown(await SelfTest.RunAsync());
+    private async Task RunSelfTestAsync()
+    {
+        // A self-test that throws still ends the process, with 1 as for a failed check.
+        var code = 1;
+        try { code = await SelfTest.RunAsync(); }
+        catch (Exception ex) { WriteStartupDiagnostics("SelfTest", ex); }
+        Shutdown(code);
+    }
 
     private void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
     {

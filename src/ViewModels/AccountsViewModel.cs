@@ -65,23 +65,29 @@ public sealed partial class AccountsViewModel : ObservableObject
         // state in turn.
         if (Rows.Count == 0) return;
         IsRefreshing = true;
-        foreach (var row in Rows)
+        try
         {
-            row.IsBusy = true;
-            // The finally clears IsBusy even when the check throws; IsRefreshing is not reset in
-            // that case.
-            try
+            foreach (var row in Rows)
             {
-                var alive = await _ipatool.HasSessionAsync(row.Account);
-                row.HasSession = alive;
-                row.SessionText = alive ? "Сессия активна" : "Нужно войти";
-            }
-            finally
-            {
-                row.IsBusy = false;
+                row.IsBusy = true;
+                // The finally clears IsBusy even when the check throws, and the outer one resets
+                // IsRefreshing.
+                try
+                {
+                    var alive = await _ipatool.HasSessionAsync(row.Account);
+                    row.HasSession = alive;
+                    row.SessionText = alive ? "Сессия активна" : "Нужно войти";
+                }
+                finally
+                {
+                    row.IsBusy = false;
+                }
             }
         }
-        IsRefreshing = false;
+        finally
+        {
+            IsRefreshing = false;
+        }
     }
 
     [RelayCommand]

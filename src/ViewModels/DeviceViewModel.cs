@@ -73,9 +73,10 @@ public sealed partial class DeviceViewModel : ObservableObject, IDisposable
     {
         var device = _state.Current;
         // With no device, the list and message are cleared at once and no token is created. A load
-        // already running is left to finish by itself.
+        // already running is cancelled, so the unplugged phone's apps never reach the list.
         if (device is null)
         {
+            _appsCts?.Cancel();
             Apps.Clear();
             AppsMessage = null;
             return;
@@ -112,7 +113,9 @@ public sealed partial class DeviceViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            IsLoadingApps = false;
+            // A load replaced by a newer one leaves the flag to that one.
+            if (token == _appsCts.Token)
+                IsLoadingApps = false;
         }
     }
 

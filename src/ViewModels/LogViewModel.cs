@@ -53,8 +53,9 @@ public sealed partial class LogViewModel : ObservableObject
         {
             Clipboard.SetText(sb.ToString());
         }
-        catch
+        catch (Exception ex)
         {
+            _log.Warn("Не удалось скопировать журнал: " + ex.Message);
         }
     }
 }

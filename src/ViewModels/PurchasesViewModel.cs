@@ -186,6 +186,12 @@ public sealed partial class PurchasesViewModel : ObservableObject
             return;
         }
 
+        // Another account's load still running must not finish into this account's list.
+        if (_loadedAccountId != account.Id)
+        {
+            _loadCts?.Cancel();
+        }
+
         _loadedAccountId = account.Id;
 
         // Если есть сохранённый список для аккаунта — показываем его сразу,
@@ -234,13 +240,13 @@ public sealed partial class PurchasesViewModel : ObservableObject
     private async Task LoadAsync()
     {
         var account = ActiveAccount;
-        if (account is null || IsLoading)
+        if (account is null || (IsLoading && _loadCts?.IsCancellationRequested == false))
         {
             return;
         }
 
         // Cancels any earlier load token before starting a new one. The IsLoading guard above
-        // already stops a second concurrent load started through this method.
+        // stops a second concurrent load unless the running one was cancelled for another account.
         _loadCts?.Cancel();
         _loadCts = new CancellationTokenSource();
         var token = _loadCts.Token;
@@ -264,6 +270,7 @@ public sealed partial class PurchasesViewModel : ObservableObject
             {
                 token.ThrowIfCancellationRequested();
                 var (apps, reportedTotal) = await _ipatool.ListPurchasesAsync(account, page, PageSize, token);
+                token.ThrowIfCancellationRequested();
 
                 // Only the first page's reported total is kept, so later pages can't move the
                 // progress denominator while loading.
@@ -330,9 +337,13 @@ public sealed partial class PurchasesViewModel : ObservableObject
         }
         finally
         {
-            AppServices.Operation.Hide();
-            IsLoading = false;
-            HasProgress = false;
+            // A load replaced by a newer one leaves the overlay and the flags to that one.
+            if (token == _loadCts.Token)
+            {
+                AppServices.Operation.Hide();
+                IsLoading = false;
+                HasProgress = false;
+            }
         }
     }
 
