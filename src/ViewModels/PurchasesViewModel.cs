@@ -321,7 +321,7 @@ public sealed partial class PurchasesViewModel : ObservableObject
                 ? "Apple вернул пустой список покупок для этого аккаунта."
                 : $"Загружено {_all.Count} приложений.";
             _log.Success($"Список покупок: {_all.Count} приложений ({account.Email}).");
-            operation.Report("Готово", null, $"Список покупок: {_all.Count} приложений", PageSize);
+            operation.Report("Готово", null, $"Список покупок: {_all.Count} приложений", 100);
             // The short pause lets the "done" state stay visible before the finally block hides
             // the operation panel. It uses CancellationToken.None so a cancelled load can't cut it
             // short by throwing.
@@ -453,7 +453,7 @@ public sealed partial class PurchasesViewModel : ObservableObject
 
         var message = $"Установить «{app.Name}» на {device.Title}?";
         _log.Info("Запрос подтверждения установки: " + app.Name);
-        if (!AppBack.Views.Windows.ConfirmWindow.Ask(app.Name, message, "Да, установить"))
+        if (!ConfirmWindow.Ask(app.Name, message, "Да, установить"))
         {
             _log.Info("Установка отменена: " + app.Name);
             return;
@@ -499,7 +499,7 @@ public sealed partial class PurchasesViewModel : ObservableObject
             return true;
         }
 
-        var window = new AppBack.Views.Windows.PaymentWindow(license)
+        var window = new PaymentWindow(license)
         {
             Owner = System.Windows.Application.Current.MainWindow,
         };
@@ -586,7 +586,7 @@ public sealed partial class PurchasesViewModel : ObservableObject
                 // no error window is shown.
                 if (!outcome.Message.Contains("отменено", StringComparison.OrdinalIgnoreCase))
                 {
-                    AppBack.Views.Windows.ErrorWindow.Show(app.Name, outcome.Message);
+                    ErrorWindow.Show(app.Name, outcome.Message);
                 }
             }
         }
@@ -629,21 +629,21 @@ public sealed partial class PurchasesViewModel : ObservableObject
                 Version = matchExact.Version,
             };
         }
-        else if (long.TryParse(query, out var purchaseId))
+        else if (long.TryParse(query, out var appId))
         {
-            var known = AppBack.Infrastructure.KnownApps.Find(purchaseId);
+            var known = KnownApps.Find(appId);
             app = new StoreApp
             {
-                Id = purchaseId,
+                Id = appId,
                 BundleId = known?.BundleId ?? "",
-                Name = known?.Name ?? $"Приложение {purchaseId}",
+                Name = known?.Name ?? $"Приложение {appId}",
             };
         }
         else
         {
             // Any other text is taken as a bundle id. If the catalog doesn't know it, the id stays
             // 0 and the bundle id alone identifies the app.
-            var known = AppBack.Infrastructure.KnownApps.FindByBundle(query);
+            var known = KnownApps.FindByBundle(query);
             app = new StoreApp
             {
                 Id = known?.Id ?? 0,
@@ -734,7 +734,7 @@ public sealed partial class PurchasesViewModel : ObservableObject
             Name = app.Name,
         };
 
-        if (!AppBack.Views.Windows.ConfirmWindow.Ask(
+        if (!ConfirmWindow.Ask(
             app.Name, msg, "Да, установить"))
         {
             return;
