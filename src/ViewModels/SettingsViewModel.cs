@@ -1,8 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using AppServices = AppBack.Services;
 using AppBack.Infrastructure;
+using AppBack.Services;
 
 namespace AppBack.ViewModels;
 
@@ -10,9 +10,9 @@ public sealed record RegionOption(string Code, string Title);
 
 public sealed partial class SettingsViewModel : ObservableObject
 {
-    private readonly AppServices.SettingsService _settings;
-    private readonly AppServices.ToolsService _tools;
-    private readonly AppServices.LogService _log;
+    private readonly SettingsService _settings;
+    private readonly ToolsService _tools;
+    private readonly LogService _log;
 
     public IReadOnlyList<RegionOption> Regions { get; } = new[]
     {
@@ -28,7 +28,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     [ObservableProperty] private string region = "ru";
 
-    public SettingsViewModel(AppServices.SettingsService settings, AppServices.ToolsService tools, AppServices.LogService log)
+    public SettingsViewModel(SettingsService settings, ToolsService tools, LogService log)
     {
         _settings = settings;
         _tools = tools;
@@ -70,7 +70,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
         // Progress<T> is created on the UI thread, so its callback posts back to it and may set
         // bound properties directly.
-        var progress = new Progress<AppServices.ToolProgress>(p =>
+        var progress = new Progress<ToolProgress>(p =>
         {
             ToolsMessage = p.Message;
             // A report without a percentage only changes the message and keeps the bar where it
@@ -96,7 +96,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             RefreshToolStatus();
             // This runs in finally, so the shared availability flag reflects the real tool state
             // even after a failed or partial download.
-            AppServices.AppServices.DeviceState.ToolsAvailable = _tools.HasIpatool && _tools.HasLibimobiledevice;
+            AppServices.DeviceState.ToolsAvailable = _tools.HasIpatool && _tools.HasLibimobiledevice;
         }
     }
 
@@ -189,7 +189,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         // made in the constructor.
         _settings.Current.ThemePicked = true;
         _settings.Save();
-        AppServices.ThemeService.Apply(value);
+        ThemeService.Apply(value);
     }
 
     partial void OnRegionChanged(string value)
