@@ -49,8 +49,8 @@ public sealed class InstallationService(
         AppleAccount? preferredAccount,
         Func<Task<bool>>? beforeDownload)
     {
-        var cand = GetCandidateAccounts(preferredAccount);
-        if (cand.Count == 0)
+        var candidates = GetCandidateAccounts(preferredAccount);
+        if (candidates.Count == 0)
             return new InstallOutcome(false,
                 "Сначала добавьте хотя бы один Apple ID на странице «Аккаунты».");
 
@@ -58,8 +58,7 @@ public sealed class InstallationService(
         // showing the progress window.
         if (beforeDownload is not null)
         {
-            var okToContinue = await beforeDownload();
-            if (!okToContinue)
+            if (!await beforeDownload())
                 return new InstallOutcome(false, "Скачивание отменено.");
         }
 
@@ -79,14 +78,12 @@ public sealed class InstallationService(
 
         // Accounts are tried in order; every failure only records lastError and moves on, so the
         // message finally shown belongs to the last account that failed, not the first.
-        foreach (var account in cand)
+        foreach (var account in candidates)
         {
             cancellationToken.ThrowIfCancellationRequested();
             Report(new InstallProgress($"Проверяем аккаунт {account.Email}…", 2));
 
-            var sessionOk = await ipatool.HasSessionAsync(account, cancellationToken);
-
-            if (!sessionOk)
+            if (!await ipatool.HasSessionAsync(account, cancellationToken))
             {
                 var password = AppServices.Accounts.GetPassword(account);
                 if (password is null)
@@ -163,8 +160,7 @@ public sealed class InstallationService(
                             new Progress<int>(percent =>
                                 Report(new InstallProgress(
                                     "Установка на iPhone…",
-                                    70 + (percent * 0.30))
-                            ,
+                                    70 + (percent * 0.30)),
                                 "Установка на iPhone",
                                 installIcon)),
                             cancellationToken);

@@ -34,12 +34,12 @@ public static class ThemeService
         var index = Math.Min(2, merged.Count);
         merged.Insert(index, colors);
 
-        var mainWindow = Application.Current;
-        if (mainWindow is not null)
+        var app = Application.Current;
+        if (app is not null)
         {
             // Windows that are already open are restyled one by one. A failure on one window does
             // not stop the rest.
-            foreach (Window window in mainWindow.Windows)
+            foreach (Window window in app.Windows)
             {
                 try
                 {
