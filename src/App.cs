@@ -101,7 +101,7 @@ public partial class App : System.Windows.Application
         try
         {
             MessageBox.Show("Произошла непредвиденная ошибка:\n\n" + e.Exception.Message +
-                            "\n\nПодробности — на странице «Журнал».", $"Верни приложение",
+                            "\n\nПодробности — на странице «Журнал».", "Верни приложение",
                             MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally { _errorDialogOpen = false; }

@@ -8,12 +8,12 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace AppBack.ViewModels;
 
+/// <summary>
+/// Main-window view model. It owns the five page view models and switches between them by
+/// index, and it also holds the tool, theme and account state that the shell shows.
+/// </summary>
 public sealed partial class MainViewModel : ObservableObject
 {
-    /// <summary>
-    /// Main-window view model. It owns the five page view models and switches between them by
-    /// index, and it also holds the tool, theme and account state that the shell shows.
-    /// </summary>
     private readonly SettingsService _settings;
     private readonly ToolsService _tools;
     private readonly AccountsService _accounts;
@@ -90,7 +90,7 @@ public sealed partial class MainViewModel : ObservableObject
         _timer.Start();
 
         await _deviceState.RefreshAsync();
-        PurchasesPage.InitializeAsync();
+        _ = PurchasesPage.InitializeAsync();
         _log.Info("Приложение запущено.");
         if (!HasAccount) _log.Info("Добавьте Apple ID на странице «Аккаунты», чтобы скачивать приложения.");
 
@@ -106,7 +106,7 @@ public sealed partial class MainViewModel : ObservableObject
             var update = await new UpdateService().CheckAsync();
             if (update == null) return;
 
-            var win = new UpdateWindow(update) { Owner = System.Windows.Application.Current.MainWindow };
+            var win = new UpdateWindow(update) { Owner = Application.Current.MainWindow };
             win.ShowDialog();
         }
         catch (Exception ex)
@@ -189,7 +189,7 @@ public sealed partial class MainViewModel : ObservableObject
                 "Покупка скачиваний", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        var win = new PaymentWindow(AppServices.License) { Owner = System.Windows.Application.Current.MainWindow };
+        var win = new PaymentWindow(AppServices.License) { Owner = Application.Current.MainWindow };
         win.ShowDialog();
         // The license is re-read after the dialog closes, whatever the outcome, so a completed
         // purchase shows up without a restart.
@@ -246,7 +246,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void OnAccountsChanged()
     {
         UpdateAccountSummary();
-        PurchasesPage.ReloadForActiveAccountAsync();
+        _ = PurchasesPage.ReloadForActiveAccountAsync();
     }
 
     private void UpdateAccountSummary()
@@ -269,7 +269,7 @@ public sealed partial class MainViewModel : ObservableObject
         CurrentPage = NavItems[value].Page;
         switch (CurrentPage)
         {
-            case PurchasesViewModel purchases: purchases.InitializeAsync(); break;
+            case PurchasesViewModel purchases: _ = purchases.InitializeAsync(); break;
             // Rebuild runs synchronously so the list is current at once, and the async refresh
             // then runs in the background.
             case AccountsViewModel accountsVm: accountsVm.Rebuild(); _ = accountsVm.RefreshAsync(); break;
